@@ -1,0 +1,6 @@
+using System.IO.Compression;
+using System.Windows.Forms;
+
+namespace AlnoLix.Setup
+{
+}

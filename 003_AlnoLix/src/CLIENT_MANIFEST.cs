@@ -1,0 +1,1 @@
+namespace AlnoLix { public static class SessionStatusPolicy { public static string Describe(string state,bool windowOpen){ if(state=="pending") return "Waiting for customer approval"; else if(state=="approved") return windowOpen?"Support window open — connection not verified":"Approved — waiting for support window"; else return "Disconnected — fresh approval required"; } } }
