@@ -121,8 +121,6 @@ sealed class ModuleChoice : Form{
  }
 }
 
-enum RustDeskConflictKind{Service=0,Process=1,Profile=2,OtherBradevio=3}
-
 static class UpdateTrust{
  internal const string PublicKey="<RSAKeyValue><Modulus>xBfaa001LHj0S8ObABXaOHiXGDH+pbOFs5Qw2w+5kPQ1L4GjzdxBhIMCysfmr7O0xhgzlyWk+t88brIaWXvAWr7XoAy92qoxh7WZxVqBd6yJUT04jGT8HqRtX/D7SJlEykWQvlKT7egdOMKppfiMUw39pxrU6etEiXBNM7xg7KCcMeTV/r7r9Ocy+vf5d2YQNqUeISTI9jXvdb7AmNHYQ6HYRVXs0Dq6KxzdJmW59ucv1DgZHF8TrbnUK5vKM1C5DbBKQng2A+SNexfYXGYwWSDNQRXstg0WkTegMFQL9uLuPn/lhv21fc4Vadgn/ICWoyie3vKXlma/P3JfpTV1LxV1+i6ssG9NyGE5AX4usxFPqwx8AmX9vlqrgysvmrwcshHX0udl/9DQaSJzxYvRMC7mZNKGlu76Vl3qs7HR2Y7QfH32B2hEcDYTHCrtY9b7Vp7OHyQy1d0j6QYq0hfVzQ0z5RxtzsDCNggBBNAUWHlP5JUHpDECJL06fQxJQ8Kd</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 }

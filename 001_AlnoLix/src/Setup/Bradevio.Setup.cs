@@ -74,7 +74,8 @@ namespace AlnoLix.Setup {
 namespace AlnoLix.Setup {
  public sealed class SetupWindow:Form {
   bool Busy,Installed;
-  static string Label{get{return "BRADEVIO Customer";}}
+  static string Title{get{return char.ToUpperInvariant(PackageManifest.Module[0])+PackageManifest.Module.Substring(1);}}
+  static string Label{get{return "BRADEVIO "+Title;}}
   static bool Embedded { get { return Array.IndexOf(Assembly.GetExecutingAssembly().GetManifestResourceNames(),"Bradevio.Setup.Payload.zip")>=0; } }
   readonly Label Status=new Label{Dock=DockStyle.Fill,Padding=new Padding(24)},Usb=new Label{Text="USB driver installs automatically when missing. Approve Windows administrator access; setup will never restart your PC automatically.",Dock=DockStyle.Bottom,Height=55,Padding=new Padding(24,0,12,0)};
   readonly Button Install=new Button{Text="Install and open",Dock=DockStyle.Bottom,Height=52};
@@ -84,7 +85,7 @@ namespace AlnoLix.Setup {
     Text=Label+" Setup — 0.44.5.0";Size=new Size(680,650);MinimumSize=Size;AutoScaleMode=AutoScaleMode.Dpi;StartPosition=FormStartPosition.CenterScreen;Font=new Font("Segoe UI",11F);
     Status.Text="Install "+Label+" for this Windows account.\r\n\r\n"+(Embedded?"App files, the background BRADEVIO support engine, and the USB driver package are included. No separate remote-control app is needed.":"Installs the extracted Windows package. The verified BRADEVIO engine is included.")+"\r\n\r\nCustomer approval is required for access. USB device sharing requires separate approval.\r\n\r\nWindows 10/11 x64\r\nInternet is required for support. Microsoft .NET Framework 4.8 or later is required.";
     Branding.SetIcon(this);BackColor=Color.FromArgb(245,247,251);
-    bool licensed=SetupLicense.Required("customer");
+    bool licensed=SetupLicense.Required(PackageManifest.Module);
     if(licensed){
      Status.Text="Enter the company name and license number issued by the website owner. Setup checks the license and available computer seats before installing the app or USB driver.\r\n\r\nOne PC uses one seat. Reinstalling this activated PC uses the same seat. Internet access is required.";
      Install.Text="Verify license and install";
@@ -123,7 +124,7 @@ namespace AlnoLix.Setup {
      if(Busy)return;if(Installed){Close();return;}Busy=true;Install.Enabled=Usb.Enabled=CompanyName.Enabled=LicenseNumber.Enabled=false;
      Status.Text=licensed?"Verifying company license and computer seat…":"Verifying and installing the included files…";
      try{
-     var destination=await SetupLicense.BeforeInstall("customer",CompanyName.Text,LicenseNumber.Text,()=>Task.Run(()=>InstallFiles()));
+     var destination=await SetupLicense.BeforeInstall(PackageManifest.Module,CompanyName.Text,LicenseNumber.Text,()=>Task.Run(()=>InstallFiles()));
      // The license number is cleared as soon as it has been used.
      string warnings="";LicenseNumber.Clear();
      // A shortcut failure only adds a warning; the installed files stay.
@@ -148,7 +149,7 @@ namespace AlnoLix.Setup {
          catch(ServerSetupException){warnings+="\r\nSERVER SETUP NEEDED: the owner must save the AlnoLix hostname and public key in AlnoLix before an ID can appear.";}
          catch{warnings+="\r\nSERVER UNREACHABLE: the app is installed, but the support server could not be reached. Open the app for connection details.";}
         }
-        try{Process.Start(new ProcessStartInfo(Path.Combine(destination,"BRADEVIO-USB-Connect.exe"),"--customer"){UseShellExecute=true,WorkingDirectory=destination});}catch{warnings+="\r\nThe app could not open. Launch it using its desktop shortcut.";}
+        try{Process.Start(new ProcessStartInfo(Path.Combine(destination,"BRADEVIO-USB-Connect.exe"),"--"+PackageManifest.Module){UseShellExecute=true,WorkingDirectory=destination});}catch{warnings+="\r\nThe app could not open. Launch it using its desktop shortcut.";}
         Status.Text=Label+" installed.\r\n"+warnings+"\r\n\r\nInstalled folder:\r\n"+destination;Installed=true;Install.Text="Close setup";
      }catch(Exception ex){
       var failure=ex;Status.Text="Installation did not finish.\r\n\r\n"+failure.Message+"\r\n\r\nYour previous installation has been kept. Close the app before retrying.";
@@ -167,7 +168,7 @@ namespace AlnoLix.Setup {
    // holds the native value in that case.
    string architecture=Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432")??Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
    if(!Environment.Is64BitOperatingSystem||string.Equals(architecture,"ARM64",StringComparison.OrdinalIgnoreCase))throw new Exception("Use Windows 10/11 on an Intel or AMD 64-bit computer.");
-   string source=AppDomain.CurrentDomain.BaseDirectory,root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BRADEVIO","Connect Customer");Directory.CreateDirectory(root);
+   string source=AppDomain.CurrentDomain.BaseDirectory,root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BRADEVIO","Connect "+Title);Directory.CreateDirectory(root);
    // The folder name comes from the version and the first 12 hex characters of the first file's
    // hash, so a different package gets its own folder.
    string destination=Path.Combine(root,"app-0.44.5.0-"+PackageManifest.Hashes[0].Substring(0,12)),temporary=null;
@@ -192,7 +193,7 @@ namespace AlnoLix.Setup {
    string windows=Environment.GetFolderPath(Environment.SpecialFolder.Windows),powerShell=Path.Combine(windows,Environment.Is64BitProcess?"System32":"Sysnative","WindowsPowerShell\\v1.0\\powershell.exe"),usbInstaller=Path.Combine(destination,"Install-Bundled-USB.ps1");
    // runas raises the Windows elevation prompt. Declining it makes Process.Start throw, and the
    // caller reports that as cancelled.
-   var start=new ProcessStartInfo(powerShell,"-NoProfile -ExecutionPolicy RemoteSigned -File \""+usbInstaller+"\" -Role customer"){UseShellExecute=true,Verb="runas",WorkingDirectory=destination};
+   var start=new ProcessStartInfo(powerShell,"-NoProfile -ExecutionPolicy RemoteSigned -File \""+usbInstaller+"\" -Role "+PackageManifest.Module){UseShellExecute=true,Verb="runas",WorkingDirectory=destination};
    // Blocks until the script ends. The caller maps exit codes 3010, 20 and 0 to messages; any
    // other code is reported as unfinished.
    using(var process=Process.Start(start)){if(process==null)throw new Exception("USB installer did not start");process.WaitForExit();return process.ExitCode;}
@@ -210,7 +211,7 @@ namespace AlnoLix.Setup {
    }finally{if(link!=null)System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);}
   }
   static void CreateShortcuts(string destination){
-   string executable="BRADEVIO-Customer";
+   string executable="BRADEVIO-"+Title;
    Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),executable+".lnk"),destination,executable+".exe");
    string folder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),executable);Directory.CreateDirectory(folder);Shortcut(Path.Combine(folder,executable+".lnk"),destination,executable+".exe");
   }
@@ -222,10 +223,14 @@ namespace AlnoLix.Setup {
 }
 namespace AlnoLix.Setup {
  static class SetupLicense {
+  /// <summary>
+  /// The technician module needs a company licence; the customer module needs none.
+  /// </summary>
   public static bool Required(string module) {
-   return false;
+   return module=="technician";
   }
   public static async System.Threading.Tasks.Task<string> BeforeInstall(string module,string company,string number,Func<System.Threading.Tasks.Task<string>> install) {
+   if(Required(module))await TechnicianLicense.VerifyInstallation(company,number);
    return await install();
   }
  }
