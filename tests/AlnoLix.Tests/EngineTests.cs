@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -21,7 +23,11 @@ namespace AlnoLix.Tests
                 Assert.Equal(File.ReadAllText(Path.Combine(RustDeskEnvironment.ConfigDirectory, "engine-id.txt")).Trim(), id);
                 Assert.Matches("^[0-9]{9}$", id);
                 Assert.True(engine.Active);
+                // RustDeskEnvironment.Check counts the engine it started as its own, not as a separate AlnoLix.
+                var owned = Process.GetProcesses().Where(RustDeskEnvironment.OwnsManagedHome).ToList();
+                Assert.Contains("--customer\0--hidden", File.ReadAllText("/proc/" + Assert.Single(owned).Id + "/cmdline"));
                 await engine.StopAsync();
+                Assert.DoesNotContain(Process.GetProcesses(), p => RustDeskEnvironment.OwnsManagedHome(p));
                 Assert.False(engine.Active);
             }
         }
