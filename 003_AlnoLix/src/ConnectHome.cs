@@ -23,7 +23,7 @@ namespace AlnoLix {
   internal Dictionary<string,object> Enrollment{get;private set;}
   public ConnectHome(DesktopAccount account){
    Account=account;Text="AlnoLix — Home";Size=new Size(900,700);MinimumSize=new Size(760,640);StartPosition=FormStartPosition.CenterScreen;Font=new Font("Segoe UI",11);Branding.SetIcon(this);
-   var navigation=new FlowLayoutPanel{Dock=DockStyle.Left,Width=250,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(16)};
+   var navigation=new FlowLayoutPanel{Dock=DockStyle.Left,Width=270,FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoScroll=true,Padding=new Padding(16)};
    Controls.Add(Status);Controls.Add(navigation);
    Add(navigation,"My workspace",()=>new AccountDashboard(Account,()=>Paused));
    if(Account.Role!="technician")Add(navigation,"Customer dashboard",()=>new CustomerWorkspace(Account,()=>Paused,StopAccess,RemoteAccess));
@@ -46,7 +46,7 @@ namespace AlnoLix {
    IdleCheck.Tick+=(s,e)=>{uint last;bool readable;try{readable=WindowsInput.Read(out last);}catch{readable=false;last=0;}bool paused=Paused;Idle.Check((uint)Environment.TickCount,last,readable);if(Paused!=paused)ShowStatus();};
    Shown+=(s,e)=>{ShowStatus();IdleCheck.Start();};FormClosed+=(s,e)=>IdleCheck.Dispose();
   }
-  private void Add(FlowLayoutPanel navigation,string text,Func<Form> open){var button=new Button{Text=text};button.Click+=(s,e)=>{var form=open();if(form!=null)form.Show(this);};navigation.Controls.Add(button);}
+  private void Add(FlowLayoutPanel navigation,string text,Func<Form> open){var button=new Button{Text=text,UseMnemonic=false};button.Click+=(s,e)=>{var form=open();if(form!=null)form.Show(this);};navigation.Controls.Add(button);}
   private Task RemoteAccess(){if(Remote==null||Remote.IsDisposed){Remote=new RustDeskSession(Account,()=>Enrollment,()=>Stopped);Remote.Show(this);}else Remote.Activate();return Task.FromResult(0);}
   private Task<string> StopAccess(){StopPressed=true;ShowStatus();return Task.FromResult("BRADEVIO access stopped. Remote and USB sessions end now. Choose Resume on the local dashboard when ready.");}
   /// <summary>

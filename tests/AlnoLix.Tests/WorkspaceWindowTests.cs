@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -242,7 +243,7 @@ namespace AlnoLix.Tests
             const string open = "Support window open — connection not verified";
             var enrollment = new Dictionary<string, object> { { "machineId", "101" }, { "deviceKey", "dk-7f3a9c21e4b84d6a" } };
             using (DesktopAccount tech = Portal.SignIn("tech.demo"))
-            using (DesktopAccount owner = Portal.SignIn("customer.demo"))
+            using (DesktopAccount casey = Portal.SignIn("customer.demo"))
             {
                 RustDeskSession technician = null, customer = null;
                 try
@@ -253,7 +254,7 @@ namespace AlnoLix.Tests
                     Press(technician, "Request remote access", () => Newest(Grid(technician)) > before);
                     int id = Ui.Run(() => Newest(Grid(technician)));
 
-                    customer = Show(() => new RustDeskSession(owner, () => enrollment, () => false));
+                    customer = Show(() => new RustDeskSession(casey, () => enrollment, () => false));
                     Ui.Until(() => Select(Grid(customer), r => Id(r) == id));
                     Press(customer, "1. Open support window", MessageBoxOpen);
                     Ui.Answer("OK");
@@ -265,6 +266,9 @@ namespace AlnoLix.Tests
                     Ui.Until(() => (string)Row(Grid(technician), r => Id(r) == id).Cells["Status"].Value == "Approved by the customer." && Select(Grid(technician), r => Id(r) == id));
                     Press(technician, "Connect to customer", () => Shows(technician, "AlnoLix launched. Wait for the customer to accept. Keep BRADEVIO open."));
                     Assert.True(Ui.Run(() => Shows(technician, open)));
+                    // The watchdog ends a session whose engine is not running 8 s after launch, or whose status poll fails.
+                    Thread.Sleep(10000);
+                    Assert.True(Ui.Run(() => Shows(technician, open) && Shows(customer, open)));
                 }
                 finally { Close(technician, customer); }
             }
