@@ -21,7 +21,7 @@ namespace AlnoLix {
    if(AutoUpdate.WorkspaceMode){
     using(var login=new DesktopLogin()){login.Shown+=(s,e)=>AutoUpdate.SignalReady();if(login.ShowDialog()!=DialogResult.OK)return;
      Startup.Record("Login accepted; opening Home");
-     using(var account=login.Account){Application.Run(new ConnectHome(account));try{account.Logout().Wait();}catch(AggregateException){}}}
+     using(var account=login.Account)Workspace(account);}
     return;
    }
    using(var account=new DesktopAccount()){
@@ -31,6 +31,14 @@ namespace AlnoLix {
     }
     Application.Run(new GuestSupport(account,AutoUpdate.CustomerMode));
    }
+  }
+  /// <summary>
+  /// The workspace once signed in: the update check first, as GuestSupport runs it; a completed update
+  /// has handed over to the newer release, so Home opens only when none did. Signs out at the end.
+  /// </summary>
+  internal static void Workspace(DesktopAccount account){
+   bool updated;using(var updates=new UpdateWindow(account)){updates.ShowDialog();updated=updates.Updated;}
+   if(!updated)Application.Run(new ConnectHome(account));try{account.Logout().Wait();}catch(AggregateException){}
   }
  }
 }

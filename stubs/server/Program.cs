@@ -541,7 +541,7 @@ class Stub
             case "status":
                 return new() { ["state"] = session.State, ["customer"] = IsCustomerOf(a, m), ["peerId"] = session.PeerId };
             case "stop":
-                session.State = "stopped"; session.StatusDetail = "Stopped by " + a.Name + ".";
+                if (session.State != "stopped") { session.State = "stopped"; session.StatusDetail = "Stopped by " + a.Name + "."; }
                 return new() { ["id"] = session.Id, ["state"] = session.State };
             default: throw new Fail(400, "Unknown remote session action.");
         }

@@ -1,10 +1,12 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
 namespace AlnoLix.Tests
 {
-    /// <summary>The modules as Program starts them: customer support and technician sign-in.</summary>
+    /// <summary>The modules as Program starts them: customer support, technician sign-in and the workspace after sign-in.</summary>
     public class StartTests
     {
         [Fact]
@@ -20,6 +22,31 @@ namespace AlnoLix.Tests
                 Ui.Run(() => support.Close());
                 Ui.Until(() => support.IsDisposed);
             }
+        }
+
+        [Fact]
+        public void WorkspaceRecordsItsUpdateCheckBeforeHomeOpensAndSignsOutAfterIt()
+        {
+            string status = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRADEVIO", "USB Connect", "update-status.json");
+            if (File.Exists(status)) File.Delete(status);
+            AutoUpdate.WorkspaceMode = true;
+            try
+            {
+                using (DesktopAccount owner = Portal.SignIn("owner.demo"))
+                {
+                    bool ended = false, checkedFirst = false;
+                    ConnectHome home = null;
+                    Ui.Post(() => { Program.Workspace(owner); ended = true; });
+                    Ui.Until(() => { home = Application.OpenForms.OfType<ConnectHome>().FirstOrDefault(); checkedFirst = File.Exists(status); return home != null; });
+                    Assert.True(checkedFirst);
+                    Ui.Click(home, "Updates & recovery");
+                    Assert.Contains(" | Update unavailable: ", Ui.Run(() => Ui.Find<Label>(home.OwnedForms.OfType<UpdateSettings>().Single(), l => l.Text.StartsWith("Installed version")).Text));
+                    Ui.Run(() => home.Close());
+                    Ui.Until(() => ended);
+                    Assert.Null(owner.Role);
+                }
+            }
+            finally { AutoUpdate.WorkspaceMode = false; }
         }
 
         [Fact]

@@ -269,6 +269,13 @@ namespace AlnoLix.Tests
                     // The watchdog ends a session whose engine is not running 8 s after launch, or whose status poll fails.
                     Thread.Sleep(10000);
                     Assert.True(Ui.Run(() => Shows(technician, open) && Shows(customer, open)));
+
+                    // The customer's window sends stop again once its poll sees the end; the list keeps who stopped it.
+                    Ui.Click(technician, "STOP REMOTE ACCESS");
+                    Ui.Until(() => Shows(customer, "Session ended or connection lost. Request fresh approval."));
+                    Ui.Until(() => ((string)Row(Grid(customer), r => Id(r) == id).Cells["Status"].Value).StartsWith("Stopped by"));
+                    Ui.Until(() => ((string)Row(Grid(technician), r => Id(r) == id).Cells["Status"].Value).StartsWith("Stopped by"));
+                    Assert.Equal(new[] { "Stopped by Theo Technician.", "Stopped by Theo Technician." }, Ui.Run(() => new[] { customer, technician }.Select(f => (string)Row(Grid(f), r => Id(r) == id).Cells["Status"].Value).ToArray()));
                 }
                 finally { Close(technician, customer); }
             }
