@@ -21,7 +21,7 @@ namespace AlnoLix {
    if(AutoUpdate.WorkspaceMode){
     using(var login=new DesktopLogin()){login.Shown+=(s,e)=>AutoUpdate.SignalReady();if(login.ShowDialog()!=DialogResult.OK)return;
      Startup.Record("Login accepted; opening Home");
-     using(var account=login.Account)Workspace(account);}
+     using(var account=login.Account){var home=Workspace(account);if(home!=null)Application.Run(home);try{account.Logout().Wait();}catch(AggregateException){}}}
     return;
    }
    using(var account=new DesktopAccount()){
@@ -33,12 +33,9 @@ namespace AlnoLix {
    }
   }
   /// <summary>
-  /// The workspace once signed in: the update check first, as GuestSupport runs it; a completed update
-  /// has handed over to the newer release, so Home opens only when none did. Signs out at the end.
+  /// The workspace's window once signed in. The update check runs first, as GuestSupport runs it; a
+  /// completed update has handed over to the newer release, which leaves no Home to open (null).
   /// </summary>
-  internal static void Workspace(DesktopAccount account){
-   bool updated;using(var updates=new UpdateWindow(account)){updates.ShowDialog();updated=updates.Updated;}
-   if(!updated)Application.Run(new ConnectHome(account));try{account.Logout().Wait();}catch(AggregateException){}
-  }
+  internal static ConnectHome Workspace(DesktopAccount account){using(var updates=new UpdateWindow(account)){updates.ShowDialog();return updates.Updated?null:new ConnectHome(account);}}
  }
 }

@@ -25,7 +25,7 @@ namespace AlnoLix.Tests
         }
 
         [Fact]
-        public void WorkspaceRecordsItsUpdateCheckBeforeHomeOpensAndSignsOutAfterIt()
+        public void WorkspaceRecordsItsUpdateCheckBeforeHomeOpens()
         {
             string status = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BRADEVIO", "USB Connect", "update-status.json");
             if (File.Exists(status)) File.Delete(status);
@@ -34,16 +34,12 @@ namespace AlnoLix.Tests
             {
                 using (DesktopAccount owner = Portal.SignIn("owner.demo"))
                 {
-                    bool ended = false, checkedFirst = false;
-                    ConnectHome home = null;
-                    Ui.Post(() => { Program.Workspace(owner); ended = true; });
-                    Ui.Until(() => { home = Application.OpenForms.OfType<ConnectHome>().FirstOrDefault(); checkedFirst = File.Exists(status); return home != null; });
-                    Assert.True(checkedFirst);
+                    ConnectHome home = Ui.Run(() => Program.Workspace(owner));
+                    Assert.True(File.Exists(status));
+                    Ui.Run(() => home.Show());
                     Ui.Click(home, "Updates & recovery");
                     Assert.Contains(" | Update unavailable: ", Ui.Run(() => Ui.Find<Label>(home.OwnedForms.OfType<UpdateSettings>().Single(), l => l.Text.StartsWith("Installed version")).Text));
                     Ui.Run(() => home.Close());
-                    Ui.Until(() => ended);
-                    Assert.Null(owner.Role);
                 }
             }
             finally { AutoUpdate.WorkspaceMode = false; }

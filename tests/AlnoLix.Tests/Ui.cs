@@ -17,8 +17,7 @@ namespace AlnoLix.Tests
         {
             Form host = null;
             var ready = new ManualResetEventSlim();
-            // Under Mono, the end of a nested Application.Run (Program runs Home with one) ends this loop too: start it again.
-            var thread = new Thread(() => { host = new Form(); IntPtr handle = host.Handle; ready.Set(); while (true) Application.Run(); }) { IsBackground = true };
+            var thread = new Thread(() => { host = new Form(); IntPtr handle = host.Handle; ready.Set(); Application.Run(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             ready.Wait();
