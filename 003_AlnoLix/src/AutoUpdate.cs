@@ -11,7 +11,7 @@ namespace AlnoLix { internal static class AutoUpdate {
  /// Customer mode wins over workspace mode; with neither set, the module is technician.
  /// </summary>
  internal static bool CustomerMode;internal static bool WorkspaceMode;internal static string Module{get{return CustomerMode?"customer":WorkspaceMode?"workspace":"technician";}}
- internal static string Root {get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BRADEVIO",WorkspaceMode?"USB Connect":CustomerMode?"Connect Customer":"Connect Technician");}}
+ internal static string Root {get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BRADEVIO",CustomerMode?"Connect Customer":WorkspaceMode?"USB Connect":"Connect Technician");}}
  private static string Current{get{return Path.Combine(Root,"current-release.json");}}
  /// <summary>
  /// Files over 4 KiB or unreadable files give a fixed summary, and the text passes through SafeText

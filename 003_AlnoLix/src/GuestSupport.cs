@@ -853,6 +853,7 @@ namespace AlnoLix
                 if (Customer && status.ContainsKey("passwordSetupRequested") &&
                     Convert.ToBoolean(status["passwordSetupRequested"]) && !PasswordPrompt) {
                     PasswordPrompt = true;
+                    try {
                     await Call(new Dictionary<string, object> {
                         { "action", "status" }, { "passwordSetupAck", true } });
                     if (Life.Current(generation) && MessageBox.Show(this,
@@ -860,7 +861,7 @@ namespace AlnoLix
                         "AlnoLix — Password access", MessageBoxButtons.YesNo,
                         MessageBoxIcon.Question) == DialogResult.Yes)
                         OpenPasswordSettings();
-                    PasswordPrompt = false;
+                    } finally { PasswordPrompt = false; }
                 }
                 Who.Text = Customer ? "Request from " + Convert.ToString(status["technician"]) + ". Compare their code before approving." : "Your verification code: " + TechCode;
                 Who.Visible = !Customer || !string.IsNullOrEmpty(Convert.ToString(status["technician"]));

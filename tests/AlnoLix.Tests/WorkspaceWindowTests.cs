@@ -78,6 +78,40 @@ namespace AlnoLix.Tests
             }
         }
 
+        /// <summary>The dashboard rebuilds its grids every five seconds, also behind the confirm box and the save dialog;
+        /// the computer picked before stays the one that is reactivated.</summary>
+        [Fact]
+        public void AdminReactivatesTheSelectedRevokedComputer()
+        {
+            const string revoked = "FRONT-DESK-PC";
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".json");
+            using (DesktopAccount owner = Portal.SignIn("owner.demo"))
+            {
+                var dashboard = Show(() => new AccountDashboard(owner, () => false));
+                try
+                {
+                    Ui.Until(() => Row(Grid(dashboard), r => (string)r.Cells[0].Value == revoked) != null && Ui.Find<Label>(dashboard, l => l.Text.StartsWith("Updated ")) != null);
+                    string first = Ui.Run(() => { Select(Grid(dashboard), r => (string)r.Cells[0].Value == revoked); return Ui.Find<Label>(dashboard, l => l.Text.StartsWith("Updated ")).Text; });
+                    Ui.Until(() => Ui.Find<Label>(dashboard, l => l.Text.StartsWith("Updated ") && l.Text != first) != null);
+                    Assert.Equal(revoked, Ui.Run(() => (string)Grid(dashboard).CurrentRow.Cells[0].Value));
+
+                    Ui.Post(() => Ui.Button(dashboard, "Reactivate computer").PerformClick());
+                    Ui.Answer("OK");
+                    Ui.Until(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "Save As"));
+                    Thread.Sleep(5500);
+                    Ui.Run(() =>
+                    {
+                        Form save = Application.OpenForms.Cast<Form>().First(f => f.Text == "Save As");
+                        Ui.Find<ComboBox>(save, c => c.Text == "BRADEVIO-Reactivated-Enrollment.json").Text = path;
+                        Ui.Button(save, "Save").PerformClick();
+                    });
+                    Ui.Until(() => (string)Row(Grid(dashboard), r => (string)r.Cells[0].Value == revoked).Cells[4].Value == "Active");
+                    Assert.Contains("\"machineId\":102", System.IO.File.ReadAllText(path));
+                }
+                finally { Close(dashboard); System.IO.File.Delete(path); }
+            }
+        }
+
         [Fact]
         public void CustomerWorkspaceSharesACodeAfterConfirmation()
         {
