@@ -82,7 +82,7 @@ namespace AlnoLix.Setup {
   new readonly TextBox CompanyName=new TextBox{Name="CompanyName",Dock=DockStyle.Fill,MaxLength=100};
   readonly TextBox LicenseNumber=new TextBox{Name="LicenseNumber",Dock=DockStyle.Fill,MaxLength=68,UseSystemPasswordChar=true};
   public SetupWindow(){
-    Text=Label+" Setup — 0.44.5.0";Size=new Size(680,650);MinimumSize=Size;AutoScaleMode=AutoScaleMode.Dpi;StartPosition=FormStartPosition.CenterScreen;Font=new Font("Segoe UI",11F);
+    Text=Label+" Setup — "+PackageManifest.Version;Size=new Size(680,650);MinimumSize=Size;AutoScaleMode=AutoScaleMode.Dpi;StartPosition=FormStartPosition.CenterScreen;Font=new Font("Segoe UI",11F);
     Status.Text="Install "+Label+" for this Windows account.\r\n\r\n"+(Embedded?"App files, the background BRADEVIO support engine, and the USB driver package are included. No separate remote-control app is needed.":"Installs the extracted Windows package. The verified BRADEVIO engine is included.")+"\r\n\r\nCustomer approval is required for access. USB device sharing requires separate approval.\r\n\r\nWindows 10/11 x64\r\nInternet is required for support. Microsoft .NET Framework 4.8 or later is required.";
     Branding.SetIcon(this);BackColor=Color.FromArgb(245,247,251);
     bool licensed=SetupLicense.Required(PackageManifest.Module);
@@ -152,7 +152,7 @@ namespace AlnoLix.Setup {
         try{Process.Start(new ProcessStartInfo(Path.Combine(destination,"BRADEVIO-USB-Connect.exe"),"--"+PackageManifest.Module){UseShellExecute=true,WorkingDirectory=destination});}catch{warnings+="\r\nThe app could not open. Launch it using its desktop shortcut.";}
         Status.Text=Label+" installed.\r\n"+warnings+"\r\n\r\nInstalled folder:\r\n"+destination;Installed=true;Install.Text="Close setup";
      }catch(Exception ex){
-      var failure=ex;Status.Text="Installation did not finish.\r\n\r\n"+failure.Message+"\r\n\r\nYour previous installation has been kept. Close the app before retrying.";
+      Status.Text="Installation did not finish.\r\n\r\n"+ex.Message+"\r\n\r\nYour previous installation has been kept. Close the app before retrying.";
      }finally{Busy=false;Install.Enabled=true;Usb.Enabled=CompanyName.Enabled=LicenseNumber.Enabled=!Installed;}
     };
     // Closing is refused while an install step is still running.
@@ -171,7 +171,7 @@ namespace AlnoLix.Setup {
    string source=AppDomain.CurrentDomain.BaseDirectory,root=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"BRADEVIO","Connect "+Title);Directory.CreateDirectory(root);
    // The folder name comes from the version and the first 12 hex characters of the first file's
    // hash, so a different package gets its own folder.
-   string destination=Path.Combine(root,"app-0.44.5.0-"+PackageManifest.Hashes[0].Substring(0,12)),temporary=null;
+   string destination=Path.Combine(root,"app-"+PackageManifest.Version+"-"+PackageManifest.Hashes[0].Substring(0,12)),temporary=null;
    // An existing folder that still verifies is reused as is. One that fails gets an 8-character
    // random suffix, and the old folder is left in place.
    if(Directory.Exists(destination)){try{SetupPolicy.Verify(destination,PackageManifest.Names,PackageManifest.Hashes);return destination;}catch{destination=destination+"-"+Guid.NewGuid().ToString("N").Substring(0,8);}}
