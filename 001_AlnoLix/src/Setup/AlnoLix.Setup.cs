@@ -1,6 +1,0 @@
-using System.IO.Compression;
-using System.Windows.Forms;
-
-namespace AlnoLix.Setup
-{
-}
