@@ -39,13 +39,13 @@ namespace AlnoLix {
     // The child gets one more second to exit after Kill. If it is still alive, an exception is
     // thrown.
     if(!p.WaitForExit(1000))throw new Exception("USB tool could not be stopped. Inspect the saved recovery report.");Task<string[]> captured=Task.WhenAll(o,e);Stopwatch cleanupClock=Stopwatch.StartNew();
-    while(!captured.IsCompleted){bool cancel=!cleanup&&!finishBinding&&StopRequested();if(cancel||cleanupClock.ElapsedMilliseconds>=2000){CloseOutput(p);Observe(captured);if(cancel)throw new OperationCanceledException("USB operation cancelled by BRADEVIO.");throw new IOException("USB tool output did not close within its deadline. Inspect the recovery report.");}Thread.Sleep(50);}string[] output=captured.GetAwaiter().GetResult();string output0=output[0],error=output[1];Print(output0+error);
+    while(!captured.IsCompleted){bool cancel=!cleanup&&!finishBinding&&StopRequested();if(cancel||cleanupClock.ElapsedMilliseconds>=2000){CloseOutput(p);Observe(captured);if(cancel)throw new OperationCanceledException("USB operation cancelled by BRADEVIO.");throw new IOException("USB tool output did not close within its deadline. Inspect the recovery report.");}Thread.Sleep(50);}string[] output=captured.GetAwaiter().GetResult();string standardOutput=output[0],error=output[1];Print(standardOutput+error);
     // This refusal happens before any bind in managed sharing without Force. No driver change has
     // been made at this point.
     if(cancelled)throw new OperationCanceledException("USB operation cancelled by BRADEVIO.");if(timedOut)throw new TimeoutException("USB tool timed out. Inspect the saved recovery report.");if(ManagedGrant!=null&&ManagedGrant.Mode=="share"&&!ManagedGrant.Force&&args=="list"&&error.IndexOf("bind --force",StringComparison.OrdinalIgnoreCase)>=0)throw new Exception("An installed USB filter requires a compatibility driver. Enable Use compatibility driver for this device in BRADEVIO and approve it again. No driver was changed.");
     // Returns null instead of output when a failure was allowed. Cleanup relies on this to report
     // success.
-    if(p.ExitCode!=0&&!allowFailure)throw new Exception("USB tool failed (exit "+p.ExitCode+"). Open USB devices & drivers and review this report.");return p.ExitCode==0?output0:null;}}
+    if(p.ExitCode!=0&&!allowFailure)throw new Exception("USB tool failed (exit "+p.ExitCode+"). Open USB devices & drivers and review this report.");return p.ExitCode==0?standardOutput:null;}}
   static bool Cleanup(string path,string args){try{return Run(path,args,true,true)!=null;}catch(Exception e){Print("CLEANUP FAILED: "+e.Message);return false;}}
   /// <summary>
   /// When controlled by a parent or stop event, input is read on a task so a stop request can
@@ -71,7 +71,7 @@ namespace AlnoLix {
   static bool Matches(Dictionary<string,object> device){return device!=null&&(ExpectedDevice==null||(device.ContainsKey("InstanceId")&&UsbDevices.Fingerprint(Convert.ToString(device["InstanceId"]))==ExpectedDevice));}
   static bool HasBinding(Guid expected){foreach(var d in State(true)){Guid id;if(d!=null&&d.ContainsKey("PersistedGuid")&&Guid.TryParse(Convert.ToString(d["PersistedGuid"]),out id)&&id==expected)return true;}return false;}
   static bool FingerprintMatches(Dictionary<string,object> device,string fingerprint){return device!=null&&device.ContainsKey("InstanceId")&&UsbDevices.Fingerprint(Convert.ToString(device["InstanceId"]))==fingerprint;}
-  static HashSet<Guid> ExistingBindings(IEnumerable<Dictionary<string,object>> devices){HashSet<Guid> id=new HashSet<Guid>();foreach(var current in devices){Guid guid;if(current.ContainsKey("PersistedGuid")&&Guid.TryParse(Convert.ToString(current["PersistedGuid"]),out guid))id.Add(guid);}return id;}
+  static HashSet<Guid> ExistingBindings(IEnumerable<Dictionary<string,object>> devices){HashSet<Guid> ids=new HashSet<Guid>();foreach(var current in devices){Guid guid;if(current.ContainsKey("PersistedGuid")&&Guid.TryParse(Convert.ToString(current["PersistedGuid"]),out guid))ids.Add(guid);}return ids;}
   /// <summary>
   /// This finds the one share created by this session. Its GUID must be non-empty and absent from
   /// the pre-bind baseline, and it must match the bus or the device fingerprint. Two such
