@@ -16,7 +16,7 @@ namespace AlnoLix {
  /// LoginWithProvider; the session travels as a bearer token.
  /// </summary>
  public sealed class DesktopAccount : IDisposable {
-  private const string Portal="https://portal.example";
+  internal const string Portal="https://portal.example";
   private readonly HttpClient Http=new HttpClient{Timeout=TimeSpan.FromSeconds(20)};
   private string Session;
   public Dictionary<string,object> Dashboard{get;private set;}

@@ -532,7 +532,7 @@ namespace AlnoLix
         {
             string details = "BRADEVIO " + (Customer ? "Customer" : "Technician") + " " +
                 typeof(GuestSupport).Assembly.GetName().Version + "\r\nStep: " + StartupStage +
-                "\r\n" + Status.Text + "\r\nSupport endpoint: " + "https://relay.support.example:8443" + "\r\n" +
+                "\r\n" + Status.Text + "\r\nSupport endpoint: " + GuestApi.Origin + "\r\n" +
                 GuestApi.LastDiagnostic;
             using (Form details_form = new Form()) {
                 TextBox copy = new TextBox { Multiline = true, ReadOnly = true, Dock = DockStyle.Fill,

@@ -1,5 +1,5 @@
 namespace AlnoLix { internal static class GuestApi { internal const string Origin="https://relay.support.example:8443"; internal static string LastDiagnostic="No customer-service request completed yet.";
- internal static System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string,object>> Call(System.Collections.Generic.Dictionary<string,object> body){return Request(new System.Uri("https://relay.support.example:8443/guest"),body,20000);}
+ internal static System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string,object>> Call(System.Collections.Generic.Dictionary<string,object> body){return Request(new System.Uri(Origin+"/guest"),body,20000);}
  internal static async System.Threading.Tasks.Task<System.Collections.Generic.Dictionary<string,object>> Request(System.Uri endpoint,System.Collections.Generic.Dictionary<string,object> body,int timeout){
   string json=new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(body);
   var work=System.Threading.Tasks.Task.Run(()=>Send(endpoint,json,timeout));
@@ -28,7 +28,7 @@ namespace AlnoLix { internal static class GuestApi { internal const string Origi
    byte[] data=System.Text.Encoding.UTF8.GetBytes(json);request.ContentLength=data.Length;
    // The timer aborts the request once after timeout ms, as a backstop for all stages. Disposing
    // it cancels it when the block ends.
-   using(new System.Threading.Timer(a=>{try{request.Abort();}catch{}},null,timeout,-1)){
+   using(new System.Threading.Timer(a=>{try{request.Abort();}catch{}},null,timeout,System.Threading.Timeout.Infinite)){
     // stage records the step reached, so the diagnostic names where a failure happened.
     stage="Sending request (Windows proxy / DNS / TLS)";using(var output=request.GetRequestStream())output.Write(data,0,data.Length);
     stage="Waiting for customer-service response";using(var response=(System.Net.HttpWebResponse)request.GetResponse()){int code=(int)response.StatusCode;if(code<200||code>=300)throw new System.IO.InvalidDataException("Customer service returned HTTP "+code+". Redirects are not followed.");
