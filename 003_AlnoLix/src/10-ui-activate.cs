@@ -109,13 +109,13 @@ sealed class ModuleChoice : Form{
   var p=new FlowLayoutPanel{Dock=DockStyle.Fill,Padding=new Padding(25),FlowDirection=FlowDirection.TopDown};Controls.Add(p);
   var footer=Branding.Footer();footer.Dock=DockStyle.Bottom;Controls.Add(footer);Branding.SetIcon(this);
   p.Controls.Add(Branding.Header("Choose your module",450));
-  var c=new Button{Text="Customer — receive support (no login)",Width=450,Height=50};
-  var t=new Button{Text="Technician — provide support",Width=450,Height=50};
-  p.Controls.Add(c);p.Controls.Add(t);
-  var security=new Button{Text="Existing company workspace",Width=450,Height=45};p.Controls.Add(security);
-  security.Click+=(s,e)=>Process.Start(new ProcessStartInfo("https://portal.example/signin"){UseShellExecute=true});
+  var customer=new Button{Text="Customer — receive support (no login)",Width=450,Height=50};
+  var technician=new Button{Text="Technician — provide support",Width=450,Height=50};
+  p.Controls.Add(customer);p.Controls.Add(technician);
+  var workspace=new Button{Text="Existing company workspace",Width=450,Height=45};p.Controls.Add(workspace);
+  workspace.Click+=(s,e)=>Process.Start(new ProcessStartInfo(DesktopAccount.Portal+"/signin"){UseShellExecute=true});
   // Only setting DialogResult closes the dialog; Customer records which button was chosen.
-  c.Click+=(s,e)=>{Customer=true;DialogResult=DialogResult.OK;};t.Click+=(s,e)=>{Customer=false;DialogResult=DialogResult.OK;};
+  customer.Click+=(s,e)=>{Customer=true;DialogResult=DialogResult.OK;};technician.Click+=(s,e)=>{Customer=false;DialogResult=DialogResult.OK;};
   Shown+=(s,e)=>AutoUpdate.SignalReady();
   ConnectTheme.Apply(this);
  }

@@ -314,10 +314,10 @@ public sealed class InternetUsb : Form {
         // Only a DNS name is accepted, not an IP literal, since TLS authentication below validates
         // the certificate against this same host string.
         string host=Convert.ToString(ticket["host"]);if(Uri.CheckHostName(host)!=UriHostNameType.Dns)throw new Exception("Invalid relay DNS hostname");
-        Tunnel=new TcpClient();Task connectTask=Tunnel.ConnectAsync(host,443);await Bounded(connectTask,10000,"Relay connection timed out");Tunnel.NoDelay=true;
+        Tunnel=new TcpClient();await Bounded(Tunnel.ConnectAsync(host,443),10000,"Relay connection timed out");Tunnel.NoDelay=true;
         using(var tls=new SslStream(Tunnel.GetStream(),false)){
             // The last argument enables certificate revocation checking; only TLS 1.2 is offered.
-            Task tlsTask=tls.AuthenticateAsClientAsync(host,null,System.Security.Authentication.SslProtocols.Tls12,true);await Bounded(tlsTask,10000,"Relay TLS timed out");
+            await Bounded(tls.AuthenticateAsClientAsync(host,null,System.Security.Authentication.SslProtocols.Tls12,true),10000,"Relay TLS timed out");
             byte[] hello=Encoding.UTF8.GetBytes(new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"token",ticket["token"]}})+"\n");
             await Bounded(tls.WriteAsync(hello,0,hello.Length),10000,"Relay handshake timed out");
             Status.Text="Waiting for the technician to connect the selected USB. The 60-minute session countdown is shown below.";
@@ -331,7 +331,7 @@ public sealed class InternetUsb : Form {
             if(customer){
                 // The customer helper was told TcpPort 3240, so the bridge connects to that fixed
                 // loopback port.
-                Local=new TcpClient();Task localTask=Local.ConnectAsync(IPAddress.Loopback,3240);await Bounded(localTask,10000,"Local USB server did not respond");
+                Local=new TcpClient();await Bounded(Local.ConnectAsync(IPAddress.Loopback,3240),10000,"Local USB server did not respond");
                 CheckActive();Status.Text="Encrypted USB bridge paired. Waiting for the technician driver to attach the selected device.";
             }else{
                 // Port 0 lets the OS pick a free loopback port, which is passed to the
@@ -360,8 +360,8 @@ public sealed class InternetUsb : Form {
         // to exit; if it is still running, Driver stays set and StartDriver refuses a new
         // connection.
         bool cleaned=await FinishDriver();
-        bool expired=cleaned;Running=false;Tunnel=null;Local=null;Listener=null;
-        if(!IsDisposed)Status.Text=ActionError!=null?ActionError:(expired?"USB connection ended. Cleanup finished; new customer approval is required to reconnect.":"USB connection stopped. Driver cleanup is still running. Wait before starting another connection; recovery details are saved in Documents/AlnoLix-Test-Reports.");
+        Running=false;Tunnel=null;Local=null;Listener=null;
+        if(!IsDisposed)Status.Text=ActionError!=null?ActionError:(cleaned?"USB connection ended. Cleanup finished; new customer approval is required to reconnect.":"USB connection stopped. Driver cleanup is still running. Wait before starting another connection; recovery details are saved in Documents/AlnoLix-Test-Reports.");
         // Rethrowing through ExceptionDispatchInfo keeps the original stack trace for the caller's
         // handler.
         if(failure!=null)System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();

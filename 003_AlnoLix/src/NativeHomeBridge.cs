@@ -18,7 +18,7 @@ internal sealed class NativeHomeBridge : IDisposable {
  /// 32-byte Capability token, since every request lacking a matching "token" is dropped without a
  /// reply.
  /// </summary>
- internal NativeHomeBridge(Func<Dictionary<string,object>,Task<Dictionary<string,object>>> handle){Handle=handle;var raw=new byte[32];using(var random=RandomNumberGenerator.Create())random.GetBytes(raw);Token=Convert.ToBase64String(raw);Listener=new TcpListener(IPAddress.Loopback,0);Listener.Start(8);Task.Run((Func<Task>)Accept);}
+ internal NativeHomeBridge(Func<Dictionary<string,object>,Task<Dictionary<string,object>>> handle){Handle=handle;var raw=new byte[32];using(var random=RandomNumberGenerator.Create())random.GetBytes(raw);Token=Convert.ToBase64String(raw);Listener=new TcpListener(IPAddress.Loopback,0);Listener.Start(8);Task.Run(Accept);}
  internal int Port{get{return ((IPEndPoint)Listener.LocalEndpoint).Port;}}internal string Capability{get{return Token;}}
  private readonly SemaphoreSlim Slots=new SemaphoreSlim(4,4);
  private readonly CancellationTokenSource Lifetime=new CancellationTokenSource();
@@ -35,15 +35,15 @@ internal sealed class NativeHomeBridge : IDisposable {
    // A request is exactly one newline-terminated line within 2048 bytes; trailing bytes after the
    // newline, or no newline, drop the connection.
    if(!complete)return;int end=Array.IndexOf(buffer,(byte)10,0,length);if(end!=length-1)return;
-   var json=new JavaScriptSerializer{MaxJsonLength=4096,RecursionLimit=8};
-   var request=json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(buffer,0,end));
+   var serializer=new JavaScriptSerializer{MaxJsonLength=4096,RecursionLimit=8};
+   var request=serializer.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(buffer,0,end));
    object token;if(!request.TryGetValue("token",out token)||!Equal(Convert.ToString(token),Token))return;var result=await Handle(request);
-   var output=Encoding.UTF8.GetBytes(json.Serialize(result)+"\n");await stream.WriteAsync(output,0,output.Length);}}catch{}finally{Slots.Release();}}
+   var output=Encoding.UTF8.GetBytes(serializer.Serialize(result)+"\n");await stream.WriteAsync(output,0,output.Length);}}catch{}finally{Slots.Release();}}
  /// <summary>
  /// Compares every character regardless of where a mismatch occurs, so timing does not reveal how
  /// much of the token matched.
  /// </summary>
- private static bool Equal(string a,string b){if(a==null||a.Length!=b.Length)return false;int d=0;for(int i=0;i<a.Length;i++)d|=(int)a[i]^(int)b[i];return d==0;}
+ private static bool Equal(string a,string b){if(a==null||a.Length!=b.Length)return false;int d=0;for(int i=0;i<a.Length;i++)d|=a[i]^b[i];return d==0;}
  public void Dispose(){Lifetime.Cancel();Listener.Stop();}
 }
 }

@@ -21,7 +21,7 @@ namespace AlnoLix {
             root.RowStyles.Add(new RowStyle(SizeType.Absolute,70)); Controls.Add(root);
             root.Controls.Add(new Label{Text="Website owner only\r\nRole restrictions and user restrictions combine; either can deny access.",Dock=DockStyle.Fill});
             root.Controls.Add(Target); root.Controls.Add(Keys); var save=new Button{Text="Save feature access",Width=230,Height=35}; save.Click+=async delegate{await Save();}; root.Controls.Add(save); root.Controls.Add(Status);
-            Target.SelectedIndexChanged+=delegate{LoadSelection();}; Shown+=async delegate{await Load();};
+            Target.SelectedIndexChanged+=delegate{LoadSelection();}; Shown+=async delegate{await LoadFeatures();};
         }
         private void LoadSelection(){ if(Data==null||Target.SelectedItem==null)return; string id=((Choice)Target.SelectedItem).Id;
             // If several policies match the target, the last one wins. When none matches, policy
@@ -31,7 +31,7 @@ namespace AlnoLix {
             // false leaves it unchecked.
             Keys.Items.Clear(); foreach(string k in (System.Collections.IEnumerable)Data["keys"]) Keys.Items.Add(k,policy==null||!policy.ContainsKey(k)||Convert.ToBoolean(policy[k]));
         }
-        private async System.Threading.Tasks.Task Load(){ try{Data=await Account.Call(new Dictionary<string,object>{{"action","owner_features"}},false);
+        private async System.Threading.Tasks.Task LoadFeatures(){ try{Data=await Account.Call(new Dictionary<string,object>{{"action","owner_features"}},false);
             // The three roles are always listed first, so index 0 is the customer role even when
             // the user list is empty.
             foreach(string r in new[]{"customer","technician","admin"}) Target.Items.Add(new Choice{Id="role:"+r,Name="All "+r+" accounts"});

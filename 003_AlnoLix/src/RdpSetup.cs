@@ -44,7 +44,7 @@ namespace AlnoLix
             var actions=new FlowLayoutPanel{Dock=DockStyle.Fill};
             Add(actions,"Save Remote PC profile",delegate{Save(false);});
             Add(actions,"Review in Remote Desktop",delegate{Save(true);});
-            Add(actions,"Copy Azure USB property",delegate{try{Check();string x=RdpProfile.AzureUsbProperty(Selected());Clipboard.SetText(x);Status.Text="Copied for host pool Advanced RDP properties. Merge only this property; do not replace your whole configuration. Read the setup guide first.";}catch(Exception ex){Status.Text=ex.Message;}});
+            Add(actions,"Copy Azure USB property",delegate{try{Check();Clipboard.SetText(RdpProfile.AzureUsbProperty(Selected()));Status.Text="Copied for host pool Advanced RDP properties. Merge only this property; do not replace your whole configuration. Read the setup guide first.";}catch(Exception ex){Status.Text=ex.Message;}});
             Add(actions,"Microsoft setup guide",delegate{Process.Start("https://learn.microsoft.com/en-us/azure/virtual-desktop/redirection-configure-usb");});
             Add(actions,"BRADEVIO RDP instructions",delegate{Process.Start("https://usb-connect.example/downloads/Remote-Desktop-Guide.html");});
             root.Controls.Add(actions);

@@ -274,8 +274,8 @@ if(Directory.Exists(entry))pending.Push(entry);
 else{
 // The path relative to the root is rebuilt with forward slashes so it can be looked up in the
 // catalogue; the lookup ignores case.
-var relative=entry.Substring(root.TrimEnd(Path.DirectorySeparatorChar).Length+1).Replace(Path.DirectorySeparatorChar,'/');string value;
-if(!expected.TryGetValue(relative,out value)||Hash(entry)!=value)throw new InvalidDataException("Engine file is missing, unexpected or changed: "+relative);
+var relative=entry.Substring(root.TrimEnd(Path.DirectorySeparatorChar).Length+1).Replace(Path.DirectorySeparatorChar,'/');string expectedHash;
+if(!expected.TryGetValue(relative,out expectedHash)||Hash(entry)!=expectedHash)throw new InvalidDataException("Engine file is missing, unexpected or changed: "+relative);
 seen++;
 }
 }
@@ -325,16 +325,16 @@ var payload=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"BRADEVIO-Engine.
 // The payload archive is checked against its fixed hash before it is used to verify or extract
 // anything.
 if(!File.Exists(payload)||(File.GetAttributes(payload)&FileAttributes.ReparsePoint)!=0||EnginePayloadPolicy.Hash(payload)!=EngineBuild.PayloadHash)throw new InvalidDataException("The included BRADEVIO engine is missing or damaged. Download a fresh BRADEVIO installer.");
-var critical=DirectoryPath;
+var engineDirectory=DirectoryPath;
 // An existing engine folder is verified in full on every call; any changed, extra or missing file
 // throws instead of re-extracting.
-if(Directory.Exists(critical)){EnginePayloadPolicy.Verify(critical,EngineBuild.Names,EngineBuild.Hashes);return;}
+if(Directory.Exists(engineDirectory)){EnginePayloadPolicy.Verify(engineDirectory,EngineBuild.Names,EngineBuild.Hashes);return;}
 // Extraction goes into a uniquely named staging folder, so a failed attempt never leaves a partial
 // engine folder.
 var stage=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"bradevio-engine-stage-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stage);
 // The move happens only after Extract has fully verified the stage. The finally block removes the
 // stage if anything before the move threw.
-try{using(var input=File.OpenRead(payload))EnginePayloadPolicy.Extract(input,stage,EngineBuild.Names,EngineBuild.Hashes);Directory.Move(stage,critical);}finally{if(Directory.Exists(stage))Directory.Delete(stage,true);}
+try{using(var input=File.OpenRead(payload))EnginePayloadPolicy.Extract(input,stage,EngineBuild.Names,EngineBuild.Hashes);Directory.Move(stage,engineDirectory);}finally{if(Directory.Exists(stage))Directory.Delete(stage,true);}
 }
 }
 }
