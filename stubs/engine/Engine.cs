@@ -1,6 +1,6 @@
 // Stand-in for the BRADEVIO remote engine, a host program that is not rebuilt here. It connects
 // nowhere and shows no screen. It keeps to the command line written at the top of
-// 003_AlnoLix/src/RustDeskProcess.cs:
+// BRADEVIO-USB-Connect/src/RustDeskProcess.cs:
 //   --get-id                  prints this machine's engine ID (9 random digits, made once and kept
 //                             in the engine profile folder)
 //   --server H --key K ...    customer side or viewer: stays alive until it is ended
